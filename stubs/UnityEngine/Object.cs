@@ -110,9 +110,10 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             activeSelf = value;
+            if (!value) return;
             foreach (Component component in components.ToArray())
             {
-                if (value && component is MonoBehaviour) ((MonoBehaviour)component).Awaken();
+                if (component is MonoBehaviour) ((MonoBehaviour)component).Awaken();
             }
         }
 
@@ -210,8 +211,12 @@ namespace UnityEngine
         {
             get
             {
-                GameObject go = GameObject.world.Find(g => g.GetComponent<Camera>() != null);
-                return go == null ? null : go.GetComponent<Camera>();
+                foreach (GameObject go in GameObject.world)
+                {
+                    Camera camera = go.GetComponent<Camera>();
+                    if (camera != null) return camera;
+                }
+                return null;
             }
         }
     }
