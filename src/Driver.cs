@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using System;
 using System.Text;
 using System.Collections;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using Zero.Plugins.Base;
 using Zero.Plugins.Common;
@@ -37,7 +36,7 @@ public class Driver : MonoBehaviour
     private CanvasScaler _uDriverRootCanvasScaler;
     private RectTransform _preBGTrans;
     
-    private System.Reflection.Assembly _assemblyCSharp;
+    private Assembly _assemblyCSharp;
 
     void Awake()
     {
@@ -73,7 +72,7 @@ public class Driver : MonoBehaviour
                     _preBGTrans = tempTrans as RectTransform;
                 }
                 UpdateCanvasScale();
-                ScreenResizeHelper.AddCallback(new ScreenResizeHelper.OnScreenResize(this.UpdateCanvasScale));
+                ScreenResizeHelper.AddCallback(UpdateCanvasScale);
             }
             else
             { 
@@ -225,7 +224,7 @@ public class Driver : MonoBehaviour
         }
         else
         {
-			_assemblyCSharp = System.Reflection.Assembly.Load("Assembly-CSharp");
+			_assemblyCSharp = Assembly.Load("Assembly-CSharp");
 			DriverLoadView.Instance.SetProgress(92);
         }
 
@@ -245,8 +244,8 @@ public class Driver : MonoBehaviour
                 DriverConfig.urlListContent = fileData;
                 if (fileData != null)
                 {
-                    var str = System.Text.Encoding.ASCII.GetString(fileData);
-                    DriverConfig.urlList = Pathfinding.Serialization.JsonFx.JsonReader.Deserialize<UrlList>(str);
+                    var str = Encoding.ASCII.GetString(fileData);
+                    DriverConfig.urlList = JsonReader.Deserialize<UrlList>(str);
                     BaseLogger.Info("UrlList文件成功，Paths.urlList初始化完毕");
                 }
                 else
@@ -355,8 +354,8 @@ public class Driver : MonoBehaviour
                         byte[] fileData = SimpleLoader.GetBytes(obj);
                         if (fileData != null)
                         {
-                            var str = System.Text.Encoding.ASCII.GetString(fileData);
-                            var useListInPersistent = Pathfinding.Serialization.JsonFx.JsonReader.Deserialize<UrlList>(str);
+                            var str = Encoding.ASCII.GetString(fileData);
+                            var useListInPersistent = JsonReader.Deserialize<UrlList>(str);
 
 							isNeedToExtract = isNeedToClearPersistentDataPath = useListInPersistent.gameReleaseVersion != DriverConfig.urlList.gameReleaseVersion;
                         }
@@ -645,12 +644,12 @@ public class Driver : MonoBehaviour
                             List<byte> fileDataLst = new List<byte>(fileData);
                             fileDataLst.RemoveRange(0,2);//移除XX文件头
                             byte[] realData = DESCrypto.Decrypt(fileDataLst.ToArray(),DESCrypto.GetResNumber());
-                            _assemblyCSharp = System.Reflection.Assembly.Load(realData);
+                            _assemblyCSharp = Assembly.Load(realData);
                             fileDataLst.Clear();
                         }
                         else
                         {
-                            _assemblyCSharp = System.Reflection.Assembly.Load(fileData);
+                            _assemblyCSharp = Assembly.Load(fileData);
                         }
                         loadSuccess = true;
                         isDllLoaded = true;
@@ -730,7 +729,7 @@ public class Driver : MonoBehaviour
 
         yield return new WaitForEndOfFrame();
         DriverLoadView.Instance.Destroy();
-        ScreenResizeHelper.RemoveCallback(new ScreenResizeHelper.OnScreenResize(this.UpdateCanvasScale));
+        ScreenResizeHelper.RemoveCallback(UpdateCanvasScale);
         Destroy(uDriverRoot);
         Destroy(gameObject);
 
