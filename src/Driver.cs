@@ -26,7 +26,7 @@ public class Driver : MonoBehaviour
     public bool isClearPersistentData;
     public GameObject uDriverRoot;
 
-    private string STARTGAME_NAME = "MMO.UMain";
+    private const string STARTGAME_NAME = "MMO.UMain";
 	public bool isCheckUpdate = true;
 
     public string themeParkName = "mmo";//主题公园名称
@@ -130,7 +130,7 @@ public class Driver : MonoBehaviour
                 UnityEngine.Object go = obj as UnityEngine.Object;
                 if (go != null)
                 {
-                    var loadGO = (Instantiate(go) as GameObject);
+                    var loadGO = Instantiate(go) as GameObject;
                     DriverLoadView.Instance.Init(loadGO);
                     DriverLoadView.Instance.SetParent(_uDriverRootTrans);
                     CommonBG.Instance.AddBG(loadGO.transform);
@@ -266,12 +266,7 @@ public class Driver : MonoBehaviour
             BaseLogger.Info("下载UrlList的config文件");
             bool isConfigDownloaded = false;
             int retryNum = 0;
-            bool needUseBackup = false;
-
-            if (!string.IsNullOrEmpty( DriverConfig.urlList.useBackup))
-			{
-				needUseBackup = DriverConfig.urlList.useBackup != string.Empty;
-			}
+            bool needUseBackup = !string.IsNullOrEmpty(DriverConfig.urlList.useBackup);
             string configContent = null;
             BaseNativeProxy.showConfirmCallback onDownloadConfigFile = null;
             onDownloadConfigFile = delegate()
@@ -624,7 +619,7 @@ public class Driver : MonoBehaviour
     IEnumerator LoadDll()
     {
         BaseLogger.Info("加载dll");
-        var dllFilePath = string.Concat(DriverCommPaths.DllFilePath);
+        var dllFilePath = DriverCommPaths.DllFilePath;
         bool isDllLoaded = false;
 
         BaseNativeProxy.showConfirmCallback onLoadDll = null;
@@ -722,10 +717,8 @@ public class Driver : MonoBehaviour
             }
         }, null, true));
 
-		string gameComponent = this.STARTGAME_NAME;
-		GameObject mainCamGO = Camera.main.gameObject;
-		mainCamGO.AddComponent(this._assemblyCSharp.GetType(gameComponent));
-		this._assemblyCSharp = null;
+		Camera.main.gameObject.AddComponent(_assemblyCSharp.GetType(STARTGAME_NAME));
+		_assemblyCSharp = null;
 
         yield return new WaitForEndOfFrame();
         DriverLoadView.Instance.Destroy();
