@@ -350,9 +350,9 @@ public class Driver : MonoBehaviour
                         if (fileData != null)
                         {
                             var str = Encoding.ASCII.GetString(fileData);
-                            var useListInPersistent = JsonReader.Deserialize<UrlList>(str);
+                            var urlListInPersistent = JsonReader.Deserialize<UrlList>(str);
 
-							isNeedToExtract = isNeedToClearPersistentDataPath = useListInPersistent.gameReleaseVersion != DriverConfig.urlList.gameReleaseVersion;
+							isNeedToExtract = isNeedToClearPersistentDataPath = urlListInPersistent.gameReleaseVersion != DriverConfig.urlList.gameReleaseVersion;
                         }
                         else
                         {
